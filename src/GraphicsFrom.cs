@@ -413,6 +413,8 @@ namespace FENVETRA
                 dataInfor_Tmp_List.Clear();
                 iType = 0;
                 bDrawLine = false;
+                // Repaints the cleared plot now, which sets iType to 1 for the timer.
+                Refresh();
                 timerRefreshTick.Interval = 100;
                 timerRefreshTick.Enabled = true;
                 timerRefreshTick.Start();

@@ -110,11 +110,31 @@ namespace Modbus.Device
     /// </summary>
     public abstract class ModbusTransport : IDisposable
     {
-        public int Retries { get; set; }
-        public abstract int ReadTimeout { get; set; }
-        public abstract int WriteTimeout { get; set; }
+        protected readonly Stream stream;
 
-        public abstract void Dispose();
+        protected ModbusTransport(Stream stream)
+        {
+            this.stream = stream;
+        }
+
+        public int Retries { get; set; }
+
+        public int ReadTimeout
+        {
+            get { return stream.ReadTimeout; }
+            set { stream.ReadTimeout = value; }
+        }
+
+        public int WriteTimeout
+        {
+            get { return stream.WriteTimeout; }
+            set { stream.WriteTimeout = value; }
+        }
+
+        public void Dispose()
+        {
+            stream.Dispose();
+        }
 
         /// <summary>
         /// Writes the framed request and reads the framed reply; replyLength is the length of the
@@ -154,7 +174,7 @@ namespace Modbus.Device
             return true;
         }
 
-        protected static void ReadExactly(Stream stream, byte[] buffer, int offset, int count)
+        protected void ReadExactly(byte[] buffer, int offset, int count)
         {
             while (count > 0)
             {
@@ -172,28 +192,8 @@ namespace Modbus.Device
     /// </summary>
     internal class ModbusRtuTransport : ModbusTransport
     {
-        private readonly SerialPort port;
-
-        public ModbusRtuTransport(SerialPort port)
+        public ModbusRtuTransport(SerialPort port) : base(port.BaseStream)
         {
-            this.port = port;
-        }
-
-        public override int ReadTimeout
-        {
-            get { return port.ReadTimeout; }
-            set { port.ReadTimeout = value; }
-        }
-
-        public override int WriteTimeout
-        {
-            get { return port.WriteTimeout; }
-            set { port.WriteTimeout = value; }
-        }
-
-        public override void Dispose()
-        {
-            port.Dispose();
         }
 
         protected override byte[] Exchange(byte slaveAddress, byte[] request, int replyLength)
@@ -202,14 +202,14 @@ namespace Modbus.Device
             frame[0] = slaveAddress;
             Array.Copy(request, 0, frame, 1, request.Length);
             PutCrc(frame);
-            port.Write(frame, 0, frame.Length);
+            stream.Write(frame, 0, frame.Length);
 
             byte[] head = new byte[2];
-            ReadExactly(port.BaseStream, head, 0, 2);
+            ReadExactly(head, 0, 2);
             int pduLength = (head[1] & 0x80) != 0 ? 2 : replyLength;
             byte[] reply = new byte[pduLength + 3];
             Array.Copy(head, reply, 2);
-            ReadExactly(port.BaseStream, reply, 2, reply.Length - 2);
+            ReadExactly(reply, 2, reply.Length - 2);
             if (reply[0] != slaveAddress || Crc16(reply, reply.Length - 2) !=
                 (reply[reply.Length - 2] | (reply[reply.Length - 1] << 8)))
                 throw new IOException("Modbus RTU reply has a wrong address or CRC");
@@ -245,29 +245,10 @@ namespace Modbus.Device
     /// </summary>
     internal class ModbusIpTransport : ModbusTransport
     {
-        private readonly NetworkStream stream;
         private ushort transactionId;
 
-        public ModbusIpTransport(NetworkStream stream)
+        public ModbusIpTransport(NetworkStream stream) : base(stream)
         {
-            this.stream = stream;
-        }
-
-        public override int ReadTimeout
-        {
-            get { return stream.ReadTimeout; }
-            set { stream.ReadTimeout = value; }
-        }
-
-        public override int WriteTimeout
-        {
-            get { return stream.WriteTimeout; }
-            set { stream.WriteTimeout = value; }
-        }
-
-        public override void Dispose()
-        {
-            stream.Dispose();
         }
 
         protected override byte[] Exchange(byte slaveAddress, byte[] request, int replyLength)
@@ -283,12 +264,12 @@ namespace Modbus.Device
             stream.Write(frame, 0, frame.Length);
 
             byte[] header = new byte[7];
-            ReadExactly(stream, header, 0, 7);
+            ReadExactly(header, 0, 7);
             int length = (header[4] << 8) | header[5];
             if (((header[0] << 8) | header[1]) != transactionId || header[2] != 0 || header[3] != 0 || length < 3)
                 throw new IOException("Modbus TCP reply has a wrong header");
             byte[] pdu = new byte[length - 1];
-            ReadExactly(stream, pdu, 0, pdu.Length);
+            ReadExactly(pdu, 0, pdu.Length);
             return pdu;
         }
     }

@@ -126,6 +126,7 @@ namespace FENVETRA
                         pen3.DashStyle = DashStyle.Custom;
                         pen3.DashPattern = new float[2] {1f, 5f};
                         g.DrawLine(pen3, xx + 10 + index, Height - 10, xx + 10 + index, yy + 10);
+                        pen3.Dispose();
                     }
 
                     ++num2;
@@ -151,6 +152,7 @@ namespace FENVETRA
                     {
                         Pen pen3 = new Pen(Color.Yellow, 2f);
                         g.DrawLine(pen3, xx, Height - 5 - 10 - index, Width - 5, Height - 5 - 10 - index);
+                        pen3.Dispose();
                         iX = xx + 2;
                         iY = Height - 5 - 10 - index;
                         Linelen = Width - 25;
@@ -168,6 +170,7 @@ namespace FENVETRA
                         pen3.DashStyle = DashStyle.Custom;
                         pen3.DashPattern = new float[2] {1f, 5f};
                         g.DrawLine(pen3, xx + 5, Height - 5 - 10 - index, Width - 10, Height - 5 - 10 - index);
+                        pen3.Dispose();
                     }
 
                     ++num2;
@@ -178,6 +181,8 @@ namespace FENVETRA
 
             for (int index = 0; index < Height - 5; index += 10)
                 g.DrawLine(pen2, Width - 5, Height - 5 - 10 - index, Width - 5 - 5, Height - 5 - 10 - index);
+            pen1.Dispose();
+            pen2.Dispose();
         }
 
         /// <summary>
@@ -274,10 +279,11 @@ namespace FENVETRA
                         int num3 = fMaxValus - num2;
                         int num4 = pixelTotal*num3/fMaxValus;
                         g.DrawLine(pen, iX + index, iY, iX + index, iY - num4);
+                        pen.Dispose();
                     }
 
                     float num5 = 0.0f;
-                    if (id4 >= 0)
+                    if (id4 > 0)
                         num5 = (float) ((double) id3*100.0/id4);
                     // Clears the status line area before new text, because the text is drawn over
                     // the old text rather than replacing it.
@@ -304,6 +310,7 @@ namespace FENVETRA
             Pen pen = new Pen(Color.Red, 1f);
             g.DrawLine(pen, x0, yMouse, Width, yMouse);
             g.DrawLine(pen, xMouse, y0, xMouse, Height);
+            pen.Dispose();
         }
 
         /// <summary>
@@ -410,6 +417,10 @@ namespace FENVETRA
         {
             if (buttonStart.Text == "开始")
             {
+                // Waits for the thread of the last run to end its pass, so that only one thread
+                // reads and it cannot abort the new one.
+                if (opTagThread != null)
+                    opTagThread.Join();
                 dataInfor_Tmp_List.Clear();
                 iType = 0;
                 bDrawLine = false;
@@ -443,6 +454,11 @@ namespace FENVETRA
         {
             if (disposing && components != null)
                 components.Dispose();
+            if (disposing)
+            {
+                myFont.Dispose();
+                bush.Dispose();
+            }
             base.Dispose(disposing);
         }
 

@@ -270,15 +270,16 @@ namespace FENVETRA
         /// <param name="mode">0:串口 1:网口</param>
         private void ReaderSetComType(int mode)
         {
-            // Switching type closes the link of the type being opened, not the other one, so an
-            // open link of the other kind is kept.
+            // Switching type closes both links, so that no link of the other kind is left open.
             switch (mode)
             {
                 case READER_COM_TYPE_UART://UART
+                    ReaderCloseTcpServer();
                     ReaderCloseCom();
                     comType = READER_COM_TYPE_UART;
                     break;
                 case READER_COM_TYPE_NET://NET
+                    ReaderCloseCom();
                     ReaderCloseTcpServer();
                     comType = READER_COM_TYPE_NET;
                     break;
@@ -386,7 +387,7 @@ namespace FENVETRA
                 clientSocket = new TcpClient();
 
                 // The connect attempt waits at most 1000 ms and then gives up. A connect that
-                // fails fast also completes, and CreateIp or a later read then throws.
+                // fails fast also completes, and EndConnect then throws.
                 IAsyncResult ar = clientSocket.BeginConnect(ipStr, iCon, null, null);
                 ar.AsyncWaitHandle.WaitOne(1000);//最大超时等待1000ms
                 if (!ar.IsCompleted)
@@ -395,6 +396,7 @@ namespace FENVETRA
                     clientSocket = null;
                     return -1;
                 }
+                clientSocket.EndConnect(ar);
 
                 masterIp = ModbusIpMaster.CreateIp(clientSocket);  // 创建Modbus主机
                 masterIp.Transport.Retries = 0;   //don't have to do retries
@@ -407,6 +409,8 @@ namespace FENVETRA
             }
             catch (Exception)
             {
+                if (clientSocket != null)
+                    clientSocket.Close();
                 clientSocket = null;
             }
 
@@ -875,9 +879,7 @@ namespace FENVETRA
             UInt16[] deviceParams = new UInt16[1];
             try
             {
-                // This reads input register 0x000C, not the holding register 0x0100 used by
-                // GetUHFPowerParams.
-                deviceParams = ReadInputRegisters(deviceAddr, 0xC, 0x1);
+                deviceParams = ReadHoldingRegisters(deviceAddr, READER_UHF_RFPWR_PARAMS_ADDR, READER_UHF_RFPWR_PARAMS_NUM);
                 if (deviceParams != null)
                 {
                     rwPower.power = deviceParams[0];

@@ -76,12 +76,10 @@ namespace FENVETRA.Tests
         }
 
         /// <summary>
-        /// Opens the test window with 信号测试, scans for two seconds and returns the plot, drawn
-        /// after 停止, with the height of the yellow baseline and of the tallest cyan bar.
+        /// Opens the test window with 信号测试, runs the given steps in it, then closes it.
         /// </summary>
-        private static int[] Scan(Form1 form)
+        private static void InTestWindow(Form1 form, Action<GraphicsFrom, Button> steps)
         {
-            int[] result = null;
             Exception failure = null;
             EventHandler idle = null;
             idle = (sender, e) =>
@@ -90,16 +88,8 @@ namespace FENVETRA.Tests
                 GraphicsFrom window = Application.OpenForms.OfType<GraphicsFrom>().Single();
                 try
                 {
-                    var start = (Button)Find(window, "buttonStart");
                     Pump(500);
-                    start.PerformClick();
-                    Pump(2000);
-                    start.PerformClick();
-                    using (var bitmap = new Bitmap(window.Width, window.Height))
-                    {
-                        window.DrawToBitmap(bitmap, new Rectangle(0, 0, bitmap.Width, bitmap.Height));
-                        result = Measure(bitmap);
-                    }
+                    steps(window, (Button)Find(window, "buttonStart"));
                 }
                 catch (Exception err)
                 {
@@ -111,6 +101,26 @@ namespace FENVETRA.Tests
             ((Button)Find(form, "buttonGraphics")).PerformClick();
             if (failure != null)
                 throw failure;
+        }
+
+        /// <summary>
+        /// Scans for two seconds and returns the plot, drawn after 停止, with the height of the
+        /// yellow baseline and of the tallest cyan bar.
+        /// </summary>
+        private static int[] Scan(Form1 form)
+        {
+            int[] result = null;
+            InTestWindow(form, (window, start) =>
+            {
+                start.PerformClick();
+                Pump(2000);
+                start.PerformClick();
+                using (var bitmap = new Bitmap(window.Width, window.Height))
+                {
+                    window.DrawToBitmap(bitmap, new Rectangle(0, 0, bitmap.Width, bitmap.Height));
+                    result = Measure(bitmap);
+                }
+            });
             return result;
         }
 
@@ -143,6 +153,19 @@ namespace FENVETRA.Tests
                 int[] plot = Scan(form);
                 // -60 dBm is 40/100 of the height above the baseline, less its 30 px margin.
                 Assert.InRange(plot[1], (plot[0] - 30) * 40 / 100 - 1, (plot[0] - 30) * 40 / 100 + 2);
+
+                // 停止 and 开始 again while the reader thread sleeps in its pass: that thread ends
+                // before the new one starts.
+                InTestWindow(form, (window, start) =>
+                {
+                    start.PerformClick();
+                    Thread first = window.opTagThread;
+                    Pump(750);
+                    start.PerformClick();
+                    start.PerformClick();
+                    Assert.False(first.IsAlive);
+                    start.PerformClick();
+                });
             }
         }
     }

@@ -108,9 +108,10 @@ namespace FENVETRA.Tests
             Assert.Equal(2, got.opTagRegAddr);
             Assert.Equal(8, got.opTagRegNum);
 
+            Assert.True(reader.SetUHFPowerParams(new READER_UHF_PARAMS { rfPower = 27 }));
             var power = new READER_UHF_POWER();
             Assert.True(reader.GetRwPower(ref power));
-            Assert.Equal(0x1004, power.power);
+            Assert.Equal(27, power.power);
         }
 
         [Fact]
